@@ -1,0 +1,11 @@
+namespace Jaldaren.Core.Services;
+
+/// <summary>
+/// Null from TailFor means no volume state is known for that pairing token.
+/// </summary>
+public interface IVolumeStatusProvider
+{
+    (uint Level, byte Absorber)? TailFor(string pairingToken);
+
+    bool EndpointCannotBoost { get; }
+}
