@@ -100,7 +100,7 @@ public sealed class NetworkPipelineHostedService(
             await _driverManager.WaitForInitializationAsync().WaitAsync(stoppingToken);
 
             // Check if driver is properly initialized
-            if (_driverManager.Status != DriverStatus.Connected)
+            if (_driverManager.Status != DriverStatus.InstalledAndActive)
             {
                 _logger.LogWarning("Driver not installed - network services will start but audio won't be sent to driver");
                 // Don't return - let network services try to start anyway

@@ -54,7 +54,7 @@ namespace Jaldaren.Core.Services
         /// <summary>
         /// Applies a driver status read to <see cref="Status"/>: legacy driver and
         /// report-only errors become <see cref="DriverStatus.Error"/>, driver +
-        /// audio device present becomes <see cref="DriverStatus.Installed"/>,
+        /// audio device present becomes <see cref="DriverStatus.InstalledAndActive"/>,
         /// driver without its audio device becomes <see cref="DriverStatus.NotInstalled"/>.
         /// When the driver recovers from Error to Installed the driver connection is
         /// restored, since the driver window closes (killing the connection) when the
@@ -82,7 +82,7 @@ namespace Jaldaren.Core.Services
             }
             else if (statusData.DriverPresent)
             {
-                UpdateStatus(DriverStatus.Installed);
+                UpdateStatus(DriverStatus.InstalledAndActive);
             }
             else
             {
@@ -92,7 +92,7 @@ namespace Jaldaren.Core.Services
             // Only the Error to Installed edge triggers a reconnect. Installed to Installed does
             // nothing, and a first read that goes Unknown to Installed does not reconnect either,
             // because the old status was not Error.
-            if (wasError && _status == DriverStatus.Installed)
+            if (wasError && _status == DriverStatus.InstalledAndActive)
             {
                 await ConnectAfterRecoveryAsync(cancellationToken);
             }
@@ -415,7 +415,7 @@ namespace Jaldaren.Core.Services
             }
 
             // Fallback to last known status
-            return _status == DriverStatus.Installed;
+            return _status == DriverStatus.InstalledAndActive;
         }
 
         /// <summary>
@@ -500,7 +500,7 @@ namespace Jaldaren.Core.Services
                 switch (exitCode)
                 {
                     case 0:
-                        UpdateStatus(DriverStatus.Installed);
+                        UpdateStatus(DriverStatus.InstalledAndActive);
                         return new DriverInstallResult { Success = true, RebootRequired = false };
 
                     // The result always reports RebootRequired for 3010, even when verification
@@ -514,12 +514,12 @@ namespace Jaldaren.Core.Services
                         if (verifyStatus?.DriverPresent == true && verifyStatus.DevicePresent)
                         {
                             // Driver actually worked without reboot
-                            UpdateStatus(DriverStatus.Installed);
+                            UpdateStatus(DriverStatus.InstalledAndActive);
                         }
                         else
                         {
                             // Driver still needs reboot
-                            UpdateStatus(DriverStatus.RebootRequired, "Driver installed. A system restart is required to finish setup.");
+                            UpdateStatus(DriverStatus.RestartRequired, "Driver installed. A system restart is required to finish setup.");
                         }
                         return new DriverInstallResult
                         {
@@ -710,7 +710,7 @@ namespace Jaldaren.Core.Services
                 _logger.LogInformation("Driver uninstallation cancelled");
                 // Assumes the driver is still present, because cancellation only stops the wait,
                 // not the uninstaller.
-                UpdateStatus(DriverStatus.Installed);  // Revert to installed state
+                UpdateStatus(DriverStatus.InstalledAndActive);  // Revert to installed state
                 throw;
             }
             catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
@@ -789,7 +789,7 @@ namespace Jaldaren.Core.Services
         /// </summary>
         public bool IsDriverLoaded()
         {
-            return _status == DriverStatus.Installed;
+            return _status == DriverStatus.InstalledAndActive;
         }
 
         /// <summary>
@@ -971,7 +971,7 @@ namespace Jaldaren.Core.Services
                     switch (installExitCode)
                     {
                         case 0:
-                            UpdateStatus(DriverStatus.Installed);
+                            UpdateStatus(DriverStatus.InstalledAndActive);
                             return new DriverInstallResult { Success = true, RebootRequired = false };
 
                         case 3010: // ERROR_SUCCESS_REBOOT_REQUIRED
@@ -981,12 +981,12 @@ namespace Jaldaren.Core.Services
                             if (updateVerifyStatus?.DriverPresent == true && updateVerifyStatus.DevicePresent)
                             {
                                 // Driver actually worked without reboot
-                                UpdateStatus(DriverStatus.Installed);
+                                UpdateStatus(DriverStatus.InstalledAndActive);
                             }
                             else
                             {
                                 // Driver still needs reboot
-                                UpdateStatus(DriverStatus.RebootRequired, "Driver updated. A system restart is required to finish setup.");
+                                UpdateStatus(DriverStatus.RestartRequired, "Driver updated. A system restart is required to finish setup.");
                             }
                             return new DriverInstallResult
                             {
