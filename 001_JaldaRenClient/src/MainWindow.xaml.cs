@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
         switch (snapshot.Level)
         {
             // Required hides the banner so that only the full-window overlay asks for the install.
-            case UpdatePolicyLevel.Required:
+            case UpdatePolicyLevel.UpdateRequired:
                 // A required update shows the overlay over the whole window until it is installed.
                 UpdateRequiredMessage.Text =
                     $"Version {version} is a required update. Streaming stays disabled until it is installed.";
@@ -169,7 +169,7 @@ public sealed partial class MainWindow : Window
                 UpdateBanner.IsOpen = false;
                 break;
 
-            case UpdatePolicyLevel.Critical:
+            case UpdatePolicyLevel.CriticalUpdate:
                 UpdateRequiredOverlay.Visibility = Visibility.Collapsed;
                 UpdateBanner.Severity = InfoBarSeverity.Warning;
                 // A critical banner cannot be dismissed; an optional one can.
@@ -179,7 +179,7 @@ public sealed partial class MainWindow : Window
                 UpdateBanner.IsOpen = true;
                 break;
 
-            case UpdatePolicyLevel.Optional:
+            case UpdatePolicyLevel.UpdateAvailable:
                 UpdateRequiredOverlay.Visibility = Visibility.Collapsed;
                 UpdateBanner.Severity = InfoBarSeverity.Informational;
                 UpdateBanner.IsClosable = true;

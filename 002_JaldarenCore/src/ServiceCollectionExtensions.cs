@@ -32,6 +32,7 @@ public static class ServiceCollectionExtensions
         // This is registered as its own class rather than behind an interface, so consumers must
         // ask for UpdateConfiguration directly.
         services.AddSingleton<UpdateConfiguration>();
+        services.AddSingleton<IUpdatePolicyState, UpdatePolicyState>();
         services.AddSingleton<IProcessLauncher, ProcessLauncher>();
         
         // Returns the same collection so further registrations can be chained.

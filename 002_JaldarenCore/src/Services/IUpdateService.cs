@@ -1,0 +1,19 @@
+namespace Jaldaren.Core.Services;
+
+/// <summary>
+/// Checks the signed update manifest and installs a verified update.
+/// </summary>
+public interface IUpdateService
+{
+    /// <summary>
+    /// Returns the update when the verified manifest is newer than the running version, otherwise null
+    /// (also when the server cannot be reached or the manifest is refused).
+    /// </summary>
+    Task<UpdateInfo?> CheckForUpdatesAsync(CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Downloads and verifies the installer, then launches it and exits; false when any step fails.
+    /// Progress is reported in percent (0-100).
+    /// </summary>
+    Task<bool> InstallUpdateAsync(UpdateInfo update, IProgress<double>? progress, CancellationToken cancellationToken = default);
+}
