@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Jaldaren.Core.Driver;
 using Jaldaren.Core.Models;
-using Jaldaren.Core.Utilities;
 using Jaldaren.Core.Extensions;
 using Windows.Win32;
 using Windows.Win32.Foundation;
