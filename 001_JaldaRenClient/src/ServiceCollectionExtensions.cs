@@ -3,7 +3,6 @@ using System.Security.Principal;
 using CommunityToolkit.Mvvm.Messaging;
 using Jaldaren.Client.DeepFilterNet;
 using Jaldaren.Client.Hosting;
-using Jaldaren.Client.Messages;
 using Jaldaren.Client.Network;
 using Jaldaren.Client.Services;
 using Jaldaren.Client.ViewModels;

@@ -11,6 +11,8 @@ public interface INetworkService
     ConnectionInfo? CurrentConnection { get; }
     event EventHandler<AudioDataReceivedEventArgs>? AudioDataReceived;
     event EventHandler<ConnectionStatusChangedEventArgs>? ConnectionStatusChanged;
+    Task<bool> StartAsync(CancellationToken cancellationToken = default);
+    Task StopAsync();
     Task<bool> StartListeningAsync(CancellationToken cancellationToken = default);
     Task StopListeningAsync();
     Task SendStatusFeedbackNowAsync();
