@@ -348,14 +348,14 @@ public sealed class CombinedDecodeBlock : IPipelineBlock
             // Opus FEC rebuilds only the frame just before this packet from its embedded
             // redundancy, so one concealed frame is emitted whatever the number missing.
             _opusDecoder.Decode(packet.Payload, 0, packet.Payload.Length,
-                concealed, 0, concealed.Length / NumChannels, decodeFec: true);
+                concealed, 0, concealed.Length / NumChannels, decode_fec: true);
 
             EmitFrame(concealed, _lastFrameCount, bytesMissed, usedFec: true, packet, tap);
         }
 
         var pcm = new float[3840];
         int frameCount = _opusDecoder.Decode(packet.Payload, 0, packet.Payload.Length,
-            pcm, 0, pcm.Length / NumChannels, decodeFec: false);
+            pcm, 0, pcm.Length / NumChannels, decode_fec: false);
 
         // State is updated only after a successful decode; if Decode throws, the gap to the last
         // good packet is still there for the next one.
