@@ -50,6 +50,7 @@ public static class ServiceCollectionExtensions
 
         // Window management
         services.AddSingleton<WindowManager>();
+        services.AddHostedService(provider => provider.GetRequiredService<WindowManager>());
 
         // Tray icon management
         services.AddSingleton<TrayIconService>();
