@@ -5,8 +5,9 @@
  * frame's SNR; the gain is a power-subtraction gain, shaped by the post-filter beta like
  * DeepFilterNet's post-filter, floored at the attenuation limit (dB) and ramped across the frame.
  * df_process_frame returns the SNR estimate in dB. df_create fails (NULL) like the library when
- * the model archive path does not name a readable file. Log lines queue per state (at or above
- * the level given to df_create) for df_next_log_msg / df_free_log_msg.
+ * the model archive is missing or is not a gzip archive (the tests create placeholder archives).
+ * Log lines queue per state (at or above the level given to df_create) for df_next_log_msg /
+ * df_free_log_msg.
  */
 #include <math.h>
 #include <pthread.h>
@@ -79,9 +80,13 @@ DFState *df_create(const char *path, float atten_lim, const char *log_level)
 {
     struct stat sb;
     if (!path || stat(path, &sb) != 0 || !S_ISREG(sb.st_mode)) return NULL;
+    /* The model ships as a .tar.gz: anything that does not open as gzip is no model. */
+    unsigned char magic[2] = { 0, 0 };
     FILE *f = fopen(path, "rb");
     if (!f) return NULL;
+    size_t got = fread(magic, 1, 2, f);
     fclose(f);
+    if (got != 2 || magic[0] != 0x1f || magic[1] != 0x8b) return NULL;
 
     DFState *st = calloc(1, sizeof *st);
     if (!st) return NULL;
