@@ -99,7 +99,7 @@ public static class ServiceCollectionExtensions
     {
         // One limiter instance is shared by everything that resolves it, allowing up to 10 events
         // per one-second sliding window.
-        services.AddSingleton(new SlidingWindowRateLimiter(capacity: 10, window: TimeSpan.FromSeconds(1)));
+        services.AddSingleton(new SlidingWindowRateLimiter(maxPerWindow: 10, window: TimeSpan.FromSeconds(1)));
         services.AddSingleton<EndpointVolumeService>();
         services.AddSingleton<IEndpointVolume>(provider => provider.GetRequiredService<EndpointVolumeService>());
         // The endpoint volume interface and the hosted service forward to one instance, so volume

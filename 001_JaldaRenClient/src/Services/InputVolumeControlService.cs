@@ -86,14 +86,14 @@ public sealed class InputVolumeControlService : IVolumeStatusProvider
         }
 
         var decision = _tracker.Decide(connection.PairingToken, packet.RequestId, packet.PayloadBits);
-        if (decision == NcRequestTracker.Decision.Ignore)
+        if (decision == NcRequestTracker.Decision.Reject)
         {
             return;
         }
 
         // A repeated request is not applied again; only the status is resent, in case the earlier
         // reply was lost.
-        if (decision == NcRequestTracker.Decision.Reacknowledge)
+        if (decision == NcRequestTracker.Decision.Duplicate)
         {
             _network.SendStatusFeedbackNowAsync().GetAwaiter().GetResult();
             return;

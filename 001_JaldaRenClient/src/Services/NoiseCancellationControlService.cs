@@ -38,9 +38,9 @@ public sealed class NoiseCancellationControlService : INcStatusProvider
         {
             var settings = _settings.CurrentSettings;
             return new NcStatus(
-                EchoRequestId: _tracker.EchoFor(_network.CurrentConnection?.PairingToken),
+                RequestIdEcho: _tracker.EchoFor(_network.CurrentConnection?.PairingToken),
                 Enabled: settings.Enabled,
-                ModelCode: (byte)(settings.ModelType == DeepFilterNetModelType.LowLatency ? 1 : 0),
+                Model: (byte)(settings.ModelType == DeepFilterNetModelType.LowLatency ? 1 : 0),
                 Preset: NoiseReductionPresets.FromValues(settings.AttenuationLimit, settings.PostFilterBeta));
         }
     }
@@ -77,12 +77,12 @@ public sealed class NoiseCancellationControlService : INcStatusProvider
         // Decide is given the payload bits along with the request id, so the same id with a
         // different payload can be handled differently.
         var decision = _tracker.Decide(connection.PairingToken, packet.RequestId, packet.PayloadBits);
-        if (decision == NcRequestTracker.Decision.Ignore)
+        if (decision == NcRequestTracker.Decision.Reject)
         {
             return;
         }
 
-        if (decision == NcRequestTracker.Decision.Reacknowledge)
+        if (decision == NcRequestTracker.Decision.Duplicate)
         {
             _network.SendStatusFeedbackNowAsync().GetAwaiter().GetResult();
             return;
@@ -107,7 +107,7 @@ public sealed class NoiseCancellationControlService : INcStatusProvider
                 modelType: packet.Model.HasValue
                     ? packet.Model.Value == 1
                         ? DeepFilterNetModelType.LowLatency
-                        : DeepFilterNetModelType.Quality
+                        : DeepFilterNetModelType.Standard
                     : null,
                 attenuationLimit: presetValues?.AttenuationLimit,
                 postFilterBeta: presetValues?.PostFilterBeta)

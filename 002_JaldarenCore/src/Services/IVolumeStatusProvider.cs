@@ -5,7 +5,7 @@ namespace Jaldaren.Core.Services;
 /// </summary>
 public interface IVolumeStatusProvider
 {
-    (uint Level, byte Absorber)? TailFor(string pairingToken);
+    (uint EchoRequestId, byte CurrentPercent)? TailFor(string pairingToken);
 
     bool EndpointCannotBoost { get; }
 }
