@@ -19,7 +19,7 @@ public static class ServiceCollectionExtensions
     public static IServiceCollection AddJaldarenUI(this IServiceCollection services)
     {
         // Core status providers
-        services.AddSingleton<IStatusStreamProvider, StatusStreamService>();
+        services.AddSingleton<IStatusStreamProvider>(provider => provider.GetRequiredService<StatusStreamService>());
         services.AddSingleton<StatusStreamService>();
         // The hosted service resolves the same singleton as the concrete registration, so the
         // status stream that runs and the one injected elsewhere are one object.
