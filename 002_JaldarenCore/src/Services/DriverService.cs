@@ -1377,11 +1377,10 @@ public sealed class DriverService : IDriverService, IDisposable, IAsyncDisposabl
         if (_disposed)
             return;
 
-        _disposed = true;
-
         // DisconnectAsync is awaited before the semaphore is disposed, so the lock it uses is
         // still valid.
         await DisconnectAsync().ConfigureAwait(false);
+        _disposed = true;
 
         _deviceLock?.Dispose();
 
