@@ -5,20 +5,19 @@
 # the tests' IDriverStatusProbe stand-in reads in place of the registry marker and the device nodes:
 #   installed  the install marker (Installed = 1), holding the driver version
 #   device     the ROOT\JaldarenV2 device node, started
-#   legacy     the legacy ROOT\JaldaRen device node
-#   declined   the elevation prompt gets declined
-# Exit codes: 0 done; 2 nothing to remove; 3010 installed, but the device starts only after a restart
-# (the legacy driver still holds it); 1223 declined; 87 bad arguments.
+#   legacy     the legacy ROOT\JaldaRen device node ("remove" takes it away too)
+#   denied     the installer runs without administrator rights
+# Exit codes: 0 done; 2 nothing to remove; 5 access denied; 87 bad arguments. Linux exit codes are 8-bit,
+# so the installer's 1223 (cancelled) and 3010 (restart required) cannot be returned from here.
 state=${JALDAREN_DRIVER_STATE:-$(dirname "$0")/driver-state}
 mkdir -p "$state" || exit 5
-[ -e "$state/declined" ] && exit 1223
 case "$1 $2" in
 "install " | "install --no-telemetry")
-    echo "2.0.0.1" > "$state/installed"
-    [ -e "$state/legacy" ] && exit 3010
-    : > "$state/device"
+    [ -e "$state/denied" ] && exit 5
+    echo "2.0.0.1" > "$state/installed" && : > "$state/device"
     exit 0 ;;
 "remove ")
+    [ -e "$state/denied" ] && exit 5
     [ -e "$state/installed" ] || [ -e "$state/legacy" ] || exit 2
     rm -f "$state/installed" "$state/device" "$state/legacy"
     exit 0 ;;

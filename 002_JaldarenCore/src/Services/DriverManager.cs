@@ -466,7 +466,7 @@ namespace Jaldaren.Core.Services
                     // is attributed to the app's userId/shareCode.
                     Arguments = "install --no-telemetry",
                     UseShellExecute = true,
-                    Verb = "runas",  // Run as administrator
+                    Verb = OperatingSystem.IsWindows() ? "runas" : "",  // Run as administrator (Unix takes no verb but "open")
                     CreateNoWindow = true
                 };
 
@@ -637,7 +637,7 @@ namespace Jaldaren.Core.Services
                     FileName = driverInstallerPath,
                     Arguments = "remove",
                     UseShellExecute = true,
-                    Verb = "runas",  // Run as administrator
+                    Verb = OperatingSystem.IsWindows() ? "runas" : "",  // Run as administrator (Unix takes no verb but "open")
                     CreateNoWindow = true
                 };
 
@@ -892,7 +892,7 @@ namespace Jaldaren.Core.Services
                     FileName = driverExePath,
                     Arguments = "remove",
                     UseShellExecute = true,
-                    Verb = "runas",  // Run as administrator
+                    Verb = OperatingSystem.IsWindows() ? "runas" : "",  // Run as administrator (Unix takes no verb but "open")
                     CreateNoWindow = true
                 };
 
@@ -939,7 +939,7 @@ namespace Jaldaren.Core.Services
                     FileName = driverExePath,
                     Arguments = "install --no-telemetry", // attributed to the app via the IPC map
                     UseShellExecute = true,
-                    Verb = "runas",  // Run as administrator
+                    Verb = OperatingSystem.IsWindows() ? "runas" : "",  // Run as administrator (Unix takes no verb but "open")
                     CreateNoWindow = true
                 };
 
