@@ -56,7 +56,7 @@ public static class Program
             {
                 UiDispatcherQueue = DispatcherQueue.GetForCurrentThread();
                 SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(UiDispatcherQueue));
-                _ = new App(host);
+                new App(host);
             });
         }
         catch (Exception ex)

@@ -1,10 +1,9 @@
 using System.Runtime.InteropServices;
 using H.NotifyIcon.Core;
-using Jaldaren.Client.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
-namespace Jaldaren.Client.Services;
+namespace Jaldaren.Client.Hosting;
 
 /// <summary>
 /// The notification-area icon; its menu shows the main window or exits the application.
