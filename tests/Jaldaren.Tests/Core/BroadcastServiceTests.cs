@@ -13,7 +13,7 @@ public sealed class BroadcastServiceTests
     private sealed class PhoneState : INcStatusProvider, IVolumeStatusProvider
     {
         public NcStatus Current => new(42, true, 1, 3);
-        public (uint Level, byte Absorber)? TailFor(string pairingToken) => pairingToken == "pair-token" ? (77u, 64) : null;
+        public (uint EchoRequestId, byte CurrentPercent)? TailFor(string pairingToken) => pairingToken == "pair-token" ? (77u, 64) : null;
         public bool EndpointCannotBoost => true;
     }
 
