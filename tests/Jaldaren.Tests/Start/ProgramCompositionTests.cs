@@ -10,8 +10,8 @@ public sealed class ProgramCompositionTests
 {
     /// <summary>
     /// Builds the host as Program does, validating every constructor graph, and resolves every
-    /// registration. Only what needs the UI thread's queue (the Windows App SDK runtime) cannot be
-    /// made on Linux.
+    /// registration but the UI thread's queue and what takes it: those need the Windows App SDK
+    /// runtime, which Linux lacks (touching it leaves a WinRT finalizer that brings the process down).
     /// </summary>
     [Fact]
     public void Every_registration_resolves()
@@ -22,15 +22,20 @@ public sealed class ProgramCompositionTests
             .UseDefaultServiceProvider(o => { o.ValidateOnBuild = true; o.ValidateScopes = true; })
             .Build();
 
-        var failures = new Dictionary<Type, Exception>();
-        foreach (var type in services!.Select(d => d.ServiceType).Where(t => !t.ContainsGenericParameters).Distinct())
+        var needsUiQueue = services!.Where(d => d.ServiceType == typeof(IDispatcherQueueProvider) ||
+                d.ImplementationType?.GetConstructors().Any(c => c.GetParameters()
+                    .Any(p => p.ParameterType == typeof(IDispatcherQueueProvider))) == true)
+            .Select(d => d.ServiceType).ToHashSet();
+        var failures = new List<string>();
+        foreach (var type in services!.Select(d => d.ServiceType)
+                     .Where(t => !t.ContainsGenericParameters && !needsUiQueue.Contains(t)).Distinct())
         {
             try { host.Services.GetServices(type).ToList(); }
-            catch (Exception ex) { failures[type] = ex; }
+            catch (Exception ex) { failures.Add($"{type.Name}: {ex.Message}"); }
         }
 
-        Assert.Contains(typeof(IDispatcherQueueProvider), failures.Keys);
-        Assert.All(failures.Values, ex => Assert.IsType<DllNotFoundException>(ex));
+        Assert.Empty(failures);
+        Assert.Equal(3, needsUiQueue.Count);
         Assert.IsType<DriverService>(host.Services.GetRequiredService<IDriverService>());
         Assert.Same(host.Services.GetRequiredService<INetworkService>(),
             host.Services.GetServices<IHostedService>().OfType<Client.Network.NetworkPipelineHostedService>().Single());
