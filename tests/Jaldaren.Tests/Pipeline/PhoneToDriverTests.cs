@@ -101,7 +101,7 @@ public sealed class PhoneToDriverTests
         Environment.SetEnvironmentVariable(PcmTap.EnvVar, taps.FullName);
         JaldarenStub_SetCapture(1);
         JaldarenStub_ResetCaptured();
-        using var telemetry = new TelemetryReceiver(TestEnvironment.TelemetryUrl);
+        using var telemetry = new TelemetryReceiver(Environment.GetEnvironmentVariable("JALDAREN_TELEMETRY_URL")!);
         try
         {
             using var host = Program.CreateHostBuilder([])
