@@ -747,7 +747,7 @@ namespace Jaldaren.Core.Services
 
                     // Parse format: "JaldarenDriver v1.0.0.44, Audio device: JaldarenDriver (Active)"
                     var parts = versionString.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length >= 2 && Version.TryParse(parts[1], out var extractedVersion))
+                    if (parts.Length >= 2 && Version.TryParse(parts[1].TrimStart('v'), out var extractedVersion))
                     {
                         _logger.LogTrace("Driver version: {Version} (extracted from: {FullVersion})", extractedVersion, versionString);
                         return extractedVersion;

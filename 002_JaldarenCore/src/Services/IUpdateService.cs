@@ -7,7 +7,8 @@ public interface IUpdateService
 {
     /// <summary>
     /// Returns the update when the verified manifest is newer than the running version, otherwise null
-    /// (also when the server cannot be reached or the manifest is refused).
+    /// (also when no manifest address is configured); throws when the server cannot be reached or the
+    /// manifest is unreadable, and InvalidDataException when its signature does not verify.
     /// </summary>
     Task<UpdateInfo?> CheckForUpdatesAsync(CancellationToken cancellationToken = default);
 

@@ -42,25 +42,17 @@ public sealed class UpdateService : IUpdateService
         var manifestUrl = _configuration.ManifestUrl;
         if (string.IsNullOrEmpty(manifestUrl)) return null;
 
-        UpdateManifest? manifest;
-        try
+        // An unreachable server, a refused signature or an unreadable manifest throws to the caller;
+        // the last published policy stays.
+        var manifestBytes = await _httpClient.GetByteArrayAsync(manifestUrl, cancellationToken);
+        var signature = await _httpClient.GetStringAsync(manifestUrl + ".sig", cancellationToken);
+        if (!ManifestSignatureVerifier.Verify(manifestBytes, signature, _configuration.ManifestPublicKey ?? ""))
         {
-            var manifestBytes = await _httpClient.GetByteArrayAsync(manifestUrl, cancellationToken);
-            var signature = await _httpClient.GetStringAsync(manifestUrl + ".sig", cancellationToken);
-            if (!ManifestSignatureVerifier.Verify(manifestBytes, signature, _configuration.ManifestPublicKey ?? ""))
-            {
-                _logger.LogWarning("Update manifest refused: its signature does not verify");
-                return null;
-            }
-            manifest = JsonSerializer.Deserialize<UpdateManifest>(manifestBytes, JsonOptions);
+            _logger.LogWarning("Update manifest refused: its signature does not verify");
+            throw new InvalidDataException("The update manifest's signature does not verify");
         }
-        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
-        {
-            // An unreachable server or an unreadable manifest means no update; the last published policy stays.
-            _logger.LogWarning(ex, "Update check failed");
-            return null;
-        }
-        if (manifest == null) return null;
+        var manifest = JsonSerializer.Deserialize<UpdateManifest>(manifestBytes, JsonOptions)
+            ?? throw new InvalidDataException("The update manifest is empty");
 
         var current = Normalize(_configuration.CurrentVersion);
         if (Normalize(manifest.Version) <= current)

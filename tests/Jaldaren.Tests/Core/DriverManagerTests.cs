@@ -92,6 +92,8 @@ public sealed class DriverManagerTests : IAsyncLifetime
         Assert.Equal(DriverStatus.InstalledAndActive, _manager.Status);
         Assert.True(await _manager.IsRunningAsync());
         Assert.Equal(new Version(2, 0, 0, 1), await _manager.GetVersionAsync());
+        File.WriteAllText(Path.Combine(_state, "installed"), "JaldarenDriver v1.0.0.44, Audio device: JaldarenDriver (Active)");
+        Assert.Equal(new Version(1, 0, 0, 44), await _manager.GetVersionAsync());
 
         Assert.True(await _manager.UninstallAsync());
         Assert.Equal(DriverStatus.NotInstalled, _manager.Status);

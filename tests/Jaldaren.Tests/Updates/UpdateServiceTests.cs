@@ -63,18 +63,18 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Check_RefusesUnverifiedManifest_AndSurvivesUnreachableServer()
+    public async Task Check_ThrowsOnUnverifiedManifest_AndOnUnreachableServer()
     {
         _server.Publish("2.1.0", "1.0");
         await Updates.CheckForUpdatesAsync();
 
         _server.Publish("2.1.0", "1.0", isCritical: true, tamper: true);
-        Assert.Null(await Updates.CheckForUpdatesAsync());
+        await Assert.ThrowsAsync<InvalidDataException>(() => Updates.CheckForUpdatesAsync());
         // The last verified policy stays.
         Assert.Equal(UpdatePolicyLevel.UpdateAvailable, Policy.Current.Level);
 
         _server.Dispose();
-        Assert.Null(await Updates.CheckForUpdatesAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => Updates.CheckForUpdatesAsync());
         Assert.Equal(UpdatePolicyLevel.UpdateAvailable, Policy.Current.Level);
     }
 
