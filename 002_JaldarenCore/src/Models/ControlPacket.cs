@@ -42,9 +42,8 @@ public class ControlPacket
             TargetMinorVersion = BitConverter.ToInt32(buffer, 12)
         };
 
-        // 50 bytes means 16 header bytes plus 33 hash bytes plus one further byte. A 49-byte
-        // packet therefore gets no hash.
-        if (length >= 50)
+        // 49 bytes are the 16 header bytes plus the 33 hash bytes.
+        if (length >= 49)
         {
             // The hash is read as exactly 33 bytes of UTF-8 from offset 16.
             packet.TargetHash = System.Text.Encoding.UTF8.GetString(buffer, 16, 33);

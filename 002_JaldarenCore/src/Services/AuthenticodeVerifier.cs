@@ -36,13 +36,14 @@ public static class AuthenticodeVerifier
                 pcwszFilePath = new PCWSTR(filePathPtr),
             };
 
-            // No UI is shown and revocation is not checked, so the result reflects only the
-            // embedded signature and chain state.
+            // No UI is shown, and every certificate of the chain but the root is checked for
+            // revocation, so a revoked signer fails the verification.
             WINTRUST_DATA data = new()
             {
                 cbStruct = (uint)sizeof(WINTRUST_DATA),
                 dwUIChoice = WINTRUST_DATA_UICHOICE.WTD_UI_NONE,
-                fdwRevocationChecks = WINTRUST_DATA_REVOCATION_CHECKS.WTD_REVOKE_NONE,
+                fdwRevocationChecks = WINTRUST_DATA_REVOCATION_CHECKS.WTD_REVOKE_WHOLECHAIN,
+                dwProvFlags = WINTRUST_DATA_PROVIDER_FLAGS.WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT,
                 dwUnionChoice = WINTRUST_DATA_UNION_CHOICE.WTD_CHOICE_FILE,
                 dwStateAction = WINTRUST_DATA_STATE_ACTION.WTD_STATEACTION_VERIFY,
             };

@@ -80,7 +80,7 @@ namespace Jaldaren.Core.Services
                 _logger.LogWarning("Legacy driver detected. User will need to update to the new driver.");
                 UpdateStatus(DriverStatus.Error, "Legacy driver detected. Please update to the new Jaldaren driver.");
             }
-            else if (statusData.DriverPresent)
+            else if (statusData.DriverPresent && statusData.DevicePresent)
             {
                 UpdateStatus(DriverStatus.InstalledAndActive);
             }

@@ -71,13 +71,18 @@ public sealed class DriverManagerTests : IAsyncLifetime
         Assert.False(await _manager.IsInstalledAsync());
         Assert.Equal(DriverStatus.NotInstalled, _manager.Status);
 
+        // The driver without its audio device is not usable.
+        Touch("installed");
+        Assert.False(await _manager.IsRunningAsync());
+        Assert.Equal(DriverStatus.NotInstalled, _manager.Status);
+        Assert.False(_manager.IsDriverLoaded());
+
         Touch("legacy");
         Assert.True(await _manager.HasLegacyDriverAsync());
         Assert.False(await _manager.IsInstalledAsync());
         Assert.Equal(DriverStatus.Error, _manager.Status);
 
         File.Delete(Path.Combine(_state, "legacy"));
-        Touch("installed");
         Touch("device");
         Assert.True(await _manager.IsRunningAsync());
         Assert.Equal(DriverStatus.InstalledAndActive, _manager.Status);

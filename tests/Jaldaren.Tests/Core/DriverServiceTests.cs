@@ -140,6 +140,16 @@ public sealed class DriverServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task DisposingAConnectedServiceReleasesTheDeviceAndItsRing()
+    {
+        Assert.True(await _driver.ConnectAsync());
+        await _driver.DisposeAsync();
+
+        await using var next = new DriverService(NullLogger<DriverService>.Instance, _log);
+        Assert.True(await next.ConnectAsync());
+    }
+
+    [Fact]
     public async Task MissingOrRemovedDeviceLeavesTheServiceDisconnected()
     {
         Device.SetPresent(false);

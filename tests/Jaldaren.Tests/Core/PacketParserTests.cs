@@ -81,7 +81,7 @@ public sealed class PacketParserTests
         var legacy = ControlPacket.FromBytes(extended, 16)!;
         Assert.Equal((ControlPacketType.VersionInfo, 1, 4, 2, ""),
             (legacy.Type, legacy.TargetKernelVersion, legacy.TargetProtocolVersion, legacy.TargetMinorVersion, legacy.TargetHash));
-        Assert.Equal(hash, ControlPacket.FromBytes(extended, 50)!.TargetHash);
+        Assert.Equal(hash, ControlPacket.FromBytes(extended, 49)!.TargetHash);
         Assert.Null(ControlPacket.FromBytes(extended, 15));
         Assert.Null(ControlPacket.FromBytes(Bytes(w => { w.Write(2); w.Write(new byte[12]); }), 16));
     }

@@ -72,6 +72,7 @@ namespace Windows.Win32.Security.WinTrust
     internal enum WINTRUST_DATA_REVOCATION_CHECKS : uint
     {
         WTD_REVOKE_NONE = 0,
+        WTD_REVOKE_WHOLECHAIN = 1,
     }
 
     [GeneratedCode("Microsoft.Windows.CsWin32", "0.3.183+73e6125f79.RR")]
