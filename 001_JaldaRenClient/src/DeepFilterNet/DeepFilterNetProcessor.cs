@@ -72,6 +72,8 @@ namespace Jaldaren.Client.DeepFilterNet
         private int _frameLength;
         private readonly Queue<float> _inputBufferLeft = new();
         private readonly Queue<float> _inputBufferRight = new();
+        // Interleaved processed samples not yet handed out.
+        private readonly Queue<float> _outputQueue = new();
         private float[] _processingBufferLeft = null!;
         private float[] _processingBufferRight = null!;
         private float[] _outputBufferLeft = null!;
@@ -531,15 +533,13 @@ namespace Jaldaren.Client.DeepFilterNet
                 }
 
                 int outputIndex = 0;
-                int inputConsumed = 0;
 
-                // Frames are pulled only while both queues hold a full frame and the output span
-                // has room for one interleaved frame (2 × _frameLength samples). With a frame
-                // length of 480, a 1920-sample input yields two frames; anything left stays queued
-                // for the next call.
+                // Frames are pulled while both queues hold a full frame, and their output waits in
+                // _outputQueue. With a frame length of 480, a 1920-sample input yields two frames;
+                // anything left stays queued for the next call, so captures smaller than a frame
+                // are processed too, their output lagging by up to one frame.
                 while (_inputBufferLeft.Count >= _frameLength &&
-                       _inputBufferRight.Count >= _frameLength &&
-                       outputIndex + (_frameLength * 2) <= outputSamples.Length)
+                       _inputBufferRight.Count >= _frameLength)
                 {
                     // Copy frame data to contiguous buffers
                     for (int i = 0; i < _frameLength; i++)
@@ -597,38 +597,20 @@ namespace Jaldaren.Client.DeepFilterNet
                     // Interleave output
                     for (int i = 0; i < _frameLength; i++)
                     {
-                        outputSamples[outputIndex++] = _outputBufferLeft[i];
-                        outputSamples[outputIndex++] = _outputBufferRight[i];
+                        _outputQueue.Enqueue(_outputBufferLeft[i]);
+                        _outputQueue.Enqueue(_outputBufferRight[i]);
                     }
-                    inputConsumed += _frameLength * 2;
                 }
 
-                // Any remaining input that does not fill a model frame passes through unprocessed
-                // but still advances both the input and output positions (and keeps the left/right
-                // queues aligned). Bounded by the output length, so it also covers inputs that
-                // arrive when no full frame is queued.
-                if (inputConsumed < inputSamples.Length && outputIndex < outputSamples.Length)
+                // Processed samples go out in order, as many as the output span holds.
+                while (_outputQueue.Count > 0 && outputIndex < outputSamples.Length)
                 {
-                    _logger.LogWarning("DeepFilterNet input not frame-aligned ({Remaining} samples remain; frame length {FrameLength}); passing tail through unprocessed",
-                        inputSamples.Length - inputConsumed, _frameLength);
-
-                    while (inputConsumed < inputSamples.Length && outputIndex < outputSamples.Length)
-                    {
-                        outputSamples[outputIndex++] = inputSamples[inputConsumed++];
-                        // The inputConsumed % 2 check drops a queued pair only after both halves
-                        // of a stereo pair have been copied. Together with the Count checks, this
-                        // keeps the left and right queues from drifting apart.
-                        if (_inputBufferLeft.Count > 0 && _inputBufferRight.Count > 0 && inputConsumed % 2 == 0)
-                        {
-                            _inputBufferLeft.Dequeue();
-                            _inputBufferRight.Dequeue();
-                        }
-                    }
+                    outputSamples[outputIndex++] = _outputQueue.Dequeue();
                 }
 
-                // Output that was neither processed nor passed through is zeroed rather than left
-                // with whatever the caller's buffer held. This happens when the output span is
-                // longer than the input.
+                // Output that no processed sample covers yet is zeroed rather than left with
+                // whatever the caller's buffer held. This happens while captures smaller than a
+                // frame build up the lag, or when the output span is longer than the input.
                 while (outputIndex < outputSamples.Length)
                 {
                     outputSamples[outputIndex++] = 0;
@@ -742,6 +724,7 @@ namespace Jaldaren.Client.DeepFilterNet
             {
                 _inputBufferLeft.Clear();
                 _inputBufferRight.Clear();
+                _outputQueue.Clear();
                 
                 // Reset recreates the native states synchronously on the caller's thread while
                 // holding the lock, so audio processing blocks for the full model load.
@@ -829,6 +812,7 @@ namespace Jaldaren.Client.DeepFilterNet
 
                 _inputBufferLeft.Clear();
                 _inputBufferRight.Clear();
+                _outputQueue.Clear();
                 _processingBufferLeft = null!;
                 _processingBufferRight = null!;
                 _outputBufferLeft = null!;

@@ -167,6 +167,8 @@ public sealed class NetworkPipelineHostedService(
         try
         {
             _logger.LogInformation("Starting network pipeline");
+            // A cause recorded for an earlier stream does not carry over to this one.
+            _endedReason = "normal";
 
             // Create bounded channels
             var channelOptions = new BoundedChannelOptions(128)
@@ -329,14 +331,17 @@ public sealed class NetworkPipelineHostedService(
         {
             try
             {
-                // A block fault is rethrown here as its own exception type. Only cancellation is
-                // swallowed, so any other fault escapes this method before disposal and
-                // unsubscription run.
+                // A block fault is rethrown here as its own exception type.
                 await Task.WhenAll(_pipelineTasks);
             }
             catch (OperationCanceledException)
             {
                 // Expected when cancelling
+            }
+            catch (Exception)
+            {
+                // A faulted block was already logged by LogOnFault; disposal and unsubscription
+                // below still run.
             }
 
             _pipelineTasks.Clear();

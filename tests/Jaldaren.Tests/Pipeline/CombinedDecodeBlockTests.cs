@@ -1,5 +1,7 @@
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Threading.Channels;
+using Concentus.Enums;
 using Concentus.Structs;
 using Jaldaren.Client.Network.Pipeline;
 using Jaldaren.Phone;
@@ -15,11 +17,13 @@ public sealed class CombinedDecodeBlockTests
     private readonly Channel<RawPacket> _input = Channel.CreateUnbounded<RawPacket>();
     private readonly PipelineDiagnostics _diagnostics = new();
 
+    private List<AudioFrame> Decode(params (int Number, int Frame)[] packets) => Decode(Opus, packets);
+
     /// <summary>Queues (packet number, Opus frame index) pairs, then runs the block to the end of the stream.</summary>
-    private List<AudioFrame> Decode(params (int Number, int Frame)[] packets)
+    private List<AudioFrame> Decode(IReadOnlyList<byte[]> opus, params (int Number, int Frame)[] packets)
     {
         foreach (var (number, frame) in packets)
-            _input.Writer.TryWrite(new RawPacket(PhoneSimulator.BuildAudioPacket(number, Opus[frame]),
+            _input.Writer.TryWrite(new RawPacket(PhoneSimulator.BuildAudioPacket(number, opus[frame]),
                 new IPEndPoint(IPAddress.Loopback, 40000), DateTime.UtcNow, Environment.TickCount64));
         _input.Writer.Complete();
 
@@ -68,6 +72,27 @@ public sealed class CombinedDecodeBlockTests
         var opening = new CombinedDecodeBlockTests().Decode((5, 0), (7, 2));
         Assert.Equal(2, opening.Count);
         Assert.DoesNotContain(opening, f => f.UsedFec);
+    }
+
+    [Fact]
+    public void TheConcealedFrameIsTheOneOpusRecoversFromTheNextPacketsFec()
+    {
+        // 10 ms voice frames: SILK carries the previous frame again as in-band FEC.
+        var encoder = new OpusEncoder(48000, 2, OpusApplication.OPUS_APPLICATION_VOIP)
+            { Bitrate = 24000, UseInbandFEC = true, PacketLossPercent = 20, ForceMode = OpusMode.MODE_SILK_ONLY };
+        var output = new byte[1275];
+        var opus = PhoneSimulator.Tone(440, 0.05).Chunk(960)
+            .Select(pcm => output[..encoder.Encode(pcm, 480, output, output.Length)]).ToList();
+
+        var frames = Decode(opus, (101, 0), (102, 1), (104, 3));
+
+        var decoder = new OpusDecoder(48000, 2);
+        var recovered = new float[960];
+        decoder.Decode(opus[0], 0, opus[0].Length, recovered, 0, 480, false);
+        decoder.Decode(opus[1], 0, opus[1].Length, recovered, 0, 480, false);
+        decoder.Decode(opus[3], 0, opus[3].Length, recovered, 0, 480, true);
+        Assert.True(frames[2].UsedFec);
+        Assert.Equal(MemoryMarshal.AsBytes(recovered.AsSpan()).ToArray(), frames[2].PcmData);
     }
 
     [Fact]

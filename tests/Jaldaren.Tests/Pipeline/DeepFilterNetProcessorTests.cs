@@ -41,12 +41,16 @@ public sealed class DeepFilterNetProcessorTests : IDisposable
     }
 
     /// <summary>Output level relative to input over the last half second of two seconds of steady noise.</summary>
-    private static double NoiseGain(IDeepFilterNetProcessor processor)
+    private static double NoiseGain(IDeepFilterNetProcessor processor, int captureSamples = 2 * 48000 * 2)
     {
         var random = new Random(1);
         var input = Enumerable.Range(0, 2 * 48000 * 2).Select(_ => (float)(0.02 * (random.NextDouble() - 0.5))).ToArray();
         var output = new float[input.Length];
-        processor.ProcessAudio(input, output);
+        for (int start = 0; start < input.Length; start += captureSamples)
+        {
+            int length = Math.Min(captureSamples, input.Length - start);
+            processor.ProcessAudio(input.AsSpan(start, length), output.AsSpan(start, length));
+        }
         var tail = input.Length - 48000;
         return Math.Sqrt(output[tail..].Sum(x => (double)x * x) / input[tail..].Sum(x => (double)x * x));
     }
@@ -64,6 +68,8 @@ public sealed class DeepFilterNetProcessorTests : IDisposable
 
         Assert.False(processor.IsNoiseReductionUnavailable);
         Assert.True(NoiseGain(processor) < 0.5);
+        // Captures smaller than one model frame (256 stereo frames against 480) are reduced too.
+        Assert.True(NoiseGain(processor, 512) < 0.5);
     }
 
     [Fact]

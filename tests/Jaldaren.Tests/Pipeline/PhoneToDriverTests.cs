@@ -64,6 +64,24 @@ public sealed class PhoneToDriverTests
         public void Dispose() => _listener.Close();
     }
 
+    /// <summary>Noise reduction that fails outright, so the DeepFilter stage faults on the first frame.</summary>
+    private sealed class FailingNoiseReduction : IDeepFilterNetProcessor
+    {
+        public TaskCompletionSource Asked { get; } = new();
+        public bool Initialize()
+        {
+            Asked.TrySetResult();
+            throw new InvalidOperationException("no model");
+        }
+        public bool Initialize(DeepFilterNetModelType modelType) => Initialize();
+        public void ProcessAudio(Span<float> inputSamples, Span<float> outputSamples) { }
+        public void SetAttenuationLimit(float limitDb) { }
+        public void SetPostFilterBeta(float beta) { }
+        public void Reset() { }
+        public void SetModelType(DeepFilterNetModelType modelType) { }
+        public void Dispose() { }
+    }
+
     private static async Task Until(Func<bool> condition)
     {
         for (var clock = Stopwatch.StartNew(); !condition(); await Task.Delay(20))
@@ -155,5 +173,27 @@ public sealed class PhoneToDriverTests
             Directory.Delete(models, recursive: true);
             taps.Delete(recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task AFaultedStageIsStillTornDownSoListeningCanStartAgain()
+    {
+        var failing = new FailingNoiseReduction();
+        using var host = Program.CreateHostBuilder(["--no-driver"])
+            .ConfigureServices(services => services.AddSingleton<IDeepFilterNetProcessor>(failing))
+            .Build();
+        var settings = host.Services.GetRequiredService<DeepFilterNetSettingsService>();
+        await settings.StartAsync(CancellationToken.None);
+        await settings.ApplyPatchAsync(enabled: true);
+        var pipeline = host.Services.GetRequiredService<NetworkPipelineHostedService>();
+        Assert.True(await pipeline.StartListeningAsync());
+
+        using var phone = new PhoneSimulator(IPAddress.Loopback);
+        await phone.StreamAsync(PhoneSimulator.Tone(440, 0.1));
+        await failing.Asked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        await pipeline.StopListeningAsync();
+        Assert.True(await pipeline.StartListeningAsync());
+        await pipeline.StopListeningAsync();
     }
 }

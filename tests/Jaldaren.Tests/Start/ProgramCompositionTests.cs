@@ -39,6 +39,8 @@ public sealed class ProgramCompositionTests
         Assert.IsType<DriverService>(host.Services.GetRequiredService<IDriverService>());
         Assert.Same(host.Services.GetRequiredService<INetworkService>(),
             host.Services.GetServices<IHostedService>().OfType<Client.Network.NetworkPipelineHostedService>().Single());
+        Assert.Same(host.Services.GetRequiredService<IStatusStreamProvider>(),
+            host.Services.GetServices<IHostedService>().OfType<StatusStreamService>().Single());
     }
 
     [Fact]

@@ -346,9 +346,11 @@ public sealed class CombinedDecodeBlock : IPipelineBlock
             // 3840 floats is 1920 stereo frames, enough for the largest Opus frame at 48 kHz.
             var concealed = new float[3840];
             // Opus FEC rebuilds only the frame just before this packet from its embedded
-            // redundancy, so one concealed frame is emitted whatever the number missing.
+            // redundancy, so one concealed frame is emitted whatever the number missing. It is
+            // asked for at the lost frame's size: a larger request is filled with concealment
+            // first and the recovered frame last.
             _opusDecoder.Decode(packet.Payload, 0, packet.Payload.Length,
-                concealed, 0, concealed.Length / NumChannels, decode_fec: true);
+                concealed, 0, _lastFrameCount, decode_fec: true);
 
             EmitFrame(concealed, _lastFrameCount, bytesMissed, usedFec: true, packet, tap);
         }
