@@ -100,6 +100,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex)
         {
             Serilog.Log.Error(ex, "MainWindow constructor error");
+            Core.Utils.ExceptionHandler.UnhandledException -= OnUnhandledException;
             throw;
         }
     }
@@ -296,6 +297,7 @@ public sealed partial class MainWindow : Window
             // Unsubscribing stops the long-lived policy state from calling into a closed window.
             _updatePolicyState.Changed -= OnUpdatePolicyChanged;
         }
+        Core.Utils.ExceptionHandler.UnhandledException -= OnUnhandledException;
 
         Serilog.Log.Information("Main window closed, shutting down application");
     }

@@ -63,10 +63,16 @@ public static class SingleInstanceHelper
                     // Just check if we can acquire it briefly
                     if (mutex.WaitOne(100))
                     {
-                        // This shouldn't happen, but if it does, release it
-                        logger.Warning("Unexpectedly acquired mutex - previous instance may have crashed");
-                        mutex.ReleaseMutex();
+                        // The previous instance exited in the meantime, so this one is the primary
+                        logger.Warning("Acquired mutex - previous instance has exited; this is the primary instance");
+                        return mutex;
                     }
+                }
+                catch (AbandonedMutexException)
+                {
+                    // The previous instance crashed holding it; the wait still acquired it
+                    logger.Warning("Acquired abandoned mutex - previous instance crashed; this is the primary instance");
+                    return mutex;
                 }
                 catch
                 {

@@ -79,8 +79,8 @@ internal static class DeepFilterNetNative
             if (p == IntPtr.Zero) break;
             try
             {
-                // Messages are read as ANSI although the create arguments are marshalled as UTF-8.
-                var s = Marshal.PtrToStringAnsi(p);
+                // Messages are read as UTF-8, like the create arguments are marshalled.
+                var s = Marshal.PtrToStringUTF8(p);
                 if (!string.IsNullOrWhiteSpace(s)) sink(s);
             }
             finally

@@ -121,6 +121,8 @@ public class SingleInstanceService : BackgroundService
                             "Still waiting for client connection (elapsed: {Elapsed:F1}s)",
                             elapsed.TotalSeconds);
                     }
+                    // The delay may see cancellation first; awaiting the wait rethrows it here.
+                    await waitTask;
                 }
                 catch (OperationCanceledException)
                 {

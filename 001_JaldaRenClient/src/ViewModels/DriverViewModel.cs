@@ -68,8 +68,10 @@ public partial class DriverViewModel : ObservableObject
     private async Task RefreshStatusAsync()
     {
         // Shown while both checks are awaited; each Status assignment notifies Status only, so
-        // StatusText and StatusColor update at the end.
+        // StatusText and StatusColor are raised here and again at the end.
         Status = DriverStatus.Checking;
+        OnPropertyChanged(nameof(StatusText));
+        OnPropertyChanged(nameof(StatusColor));
 
         var isInstalled = await _driverManager.IsInstalledAsync();
         // Running is queried even when not installed, so IsDriverRunning is always taken from this

@@ -1531,15 +1531,15 @@ public sealed class AudioSinkBlock : IPipelineBlock
         // source port.
         var source = new IPEndPoint(IPAddress.Parse(connection.IpAddress), 37718);
 
-        // A snapshot is taken, and only that amount is subtracted after success, so misses added
-        // during the send are kept for the next one.
-        var pending = Interlocked.Read(ref _missedSinceLastFeedback);
+        // The count is taken and cleared at once, so two concurrent sends never report the same
+        // misses; a failed send puts it back for the next one.
+        var pending = Interlocked.Exchange(ref _missedSinceLastFeedback, 0);
         var sent = _broadcastService.BroadcastToAsync(
             source, (ushort)Volatile.Read(ref _lastMilliMod), (int)pending, connection.PairingToken, bypassRateLimit).GetAwaiter().GetResult();
 
-        if (sent)
+        if (!sent)
         {
-            Interlocked.Add(ref _missedSinceLastFeedback, -pending);
+            Interlocked.Add(ref _missedSinceLastFeedback, pending);
         }
     }
 
