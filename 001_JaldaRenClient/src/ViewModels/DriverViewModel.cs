@@ -12,6 +12,8 @@ public partial class DriverViewModel : ObservableObject
     private readonly IDriverManager _driverManager;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StatusText))]
+    [NotifyPropertyChangedFor(nameof(StatusColor))]
     private DriverStatus _status;
 
     [ObservableProperty]
@@ -67,11 +69,9 @@ public partial class DriverViewModel : ObservableObject
     [RelayCommand]
     private async Task RefreshStatusAsync()
     {
-        // Shown while both checks are awaited; each Status assignment notifies Status only, so
-        // StatusText and StatusColor are raised here and again at the end.
+        // Shown while both checks are awaited; each Status assignment also raises StatusText and
+        // StatusColor.
         Status = DriverStatus.Checking;
-        OnPropertyChanged(nameof(StatusText));
-        OnPropertyChanged(nameof(StatusColor));
 
         var isInstalled = await _driverManager.IsInstalledAsync();
         // Running is queried even when not installed, so IsDriverRunning is always taken from this
@@ -101,9 +101,5 @@ public partial class DriverViewModel : ObservableObject
         }
 
         IsDriverRunning = isRunning;
-        // StatusText and StatusColor are computed from Status but carry no generated notification,
-        // so they are raised once after the final status is known.
-        OnPropertyChanged(nameof(StatusText));
-        OnPropertyChanged(nameof(StatusColor));
     }
 }
