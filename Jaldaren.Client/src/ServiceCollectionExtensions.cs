@@ -86,7 +86,7 @@ public static class ServiceCollectionExtensions
         // started by the host and is the same object injected elsewhere.
         services.AddSingleton<IHostedService>(provider => provider.GetRequiredService<DeepFilterNetSettingsService>());
         
-        // Register TCP control channel services
+        // Control channel (UDP) services
         AddJaldarenControlChannel(services);
 
         return services;

@@ -24,10 +24,10 @@ public static class ServiceCollectionExtensions
         // Register the no-op settings service.
         services.AddSingleton<ISettingsService, NoOpSettingsService>();
         
-        // Phase 4.5: Startup Lifecycle
+        // Start with Windows
         services.AddSingleton<IStartupService, StartupService>();
         
-        // Phase 6: Updates & Distribution
+        // Updates
         services.AddHttpClient<IUpdateService, UpdateService>();
         // This is registered as its own class rather than behind an interface, so consumers must
         // ask for UpdateConfiguration directly.

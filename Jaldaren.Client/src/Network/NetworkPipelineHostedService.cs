@@ -64,7 +64,7 @@ public sealed class NetworkPipelineHostedService(
     // is the baseline subtracted at the next one.
     private long _lateDroppedAtLastSummary;
 
-    /// Public Properties
+    // Public Properties
 
     /// <inheritdoc />
     public bool IsListening => _isListening;
@@ -82,7 +82,7 @@ public sealed class NetworkPipelineHostedService(
     /// </summary>
     public event EventHandler<ConnectionStatusChangedEventArgs>? ConnectionStatusChanged;
 
-    /// BackgroundService Implementation
+    // BackgroundService Implementation
 
     /// <summary>
     /// Main hosted service execution method
@@ -148,7 +148,7 @@ public sealed class NetworkPipelineHostedService(
         }
     }
 
-    /// INetworkService Implementation
+    // INetworkService Implementation
 
     /// <summary>
     /// Starts a listening that receives audio packets from the phone and processes them through the pipeline.
@@ -380,7 +380,7 @@ public sealed class NetworkPipelineHostedService(
         _logger.LogInformation("Network pipeline stopped");
     }
 
-    /// Private Methods
+    // Private Methods
 
     /// <summary>
     /// Periodic pipeline health report: channel depths plus per-window drop
@@ -444,7 +444,7 @@ public sealed class NetworkPipelineHostedService(
     public Task SendStatusFeedbackNowAsync()
         => _sinkBlock?.SendImmediateFeedbackAsync() ?? Task.CompletedTask;
 
-    /// Event Handlers
+    // Event Handlers
 
     /// <summary>
     /// Handles audio data received events from the sink block
