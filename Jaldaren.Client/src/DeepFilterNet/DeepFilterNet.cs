@@ -62,7 +62,7 @@ internal static class DeepFilterNetNative
     {
         var fl = df_get_frame_length(st);
         // nuint is 32 bits in a 32-bit process, so the width is read to match the process.
-        var l = Environment.Is64BitProcess ? (ulong)fl.ToUInt64() : (ulong)fl.ToUInt32();
+        var l = Environment.Is64BitProcess ? fl.ToUInt64() : fl.ToUInt32();
         // Zero or over a million is rejected before the cast, so the checked cast to int never
         // overflows.
         if (l == 0 || l > 1_000_000) throw new InvalidOperationException($"Unexpected frame length: {l}");

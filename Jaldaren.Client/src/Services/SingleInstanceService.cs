@@ -209,13 +209,12 @@ public class SingleInstanceService : BackgroundService
             }
             finally
             {
-                // CRITICAL: Always dispose the pipe server and set to null
+                // CRITICAL: Always dispose the pipe server
                 // This ensures the pipe is cleaned up before creating a new one
                 pipeServer?.Dispose();
                 _logger.LogDebug("Pipe server instance disposed");
             }
 
-            pipeServer = null;
             // Continue loop to accept the next activation request
             // This allows secondary instances to repeatedly activate the primary instance
         }

@@ -73,13 +73,12 @@ public sealed class InputVolumeControlPacket
         }
 
         // Example: mask 1 and volume 75 give PayloadBits 0x4B01.
-        var packet = new InputVolumeControlPacket
+        return new InputVolumeControlPacket
         {
             RequestId = requestId,
             VolumePercent = (mask & MaskVolume) != 0 ? volumePercent : null,
             PairingToken = Encoding.UTF8.GetString(buffer, 15, tokenLength),
             PayloadBits = mask | ((uint)volumePercent << 8),
         };
-        return packet;
     }
 }

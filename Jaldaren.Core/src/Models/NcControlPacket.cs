@@ -123,15 +123,14 @@ public sealed class NcControlPacket
         }
 
         // Example: mask 0x07, enabled 1, model 0 and preset 2 give PayloadBits 0x02000107.
-        var packet = new NcControlPacket
+        return new NcControlPacket
         {
             RequestId = requestId,
-            Enabled = (mask & MaskEnabled) != 0 ? (bool?)(enabledByte == 1) : null,
+            Enabled = (mask & MaskEnabled) != 0 ? enabledByte == 1 : null,
             Model = (mask & MaskModel) != 0 ? modelByte : null,
             Preset = (mask & MaskPreset) != 0 ? presetByte : null,
             PairingToken = Encoding.UTF8.GetString(buffer, 17, tokenLength),
             PayloadBits = mask | ((uint)enabledByte << 8) | ((uint)modelByte << 16) | ((uint)presetByte << 24),
         };
-        return packet;
     }
 }

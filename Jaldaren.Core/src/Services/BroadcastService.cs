@@ -236,7 +236,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
     {
         var ncStatus = _ncStatusProvider?.Current ?? default(NcStatus);
         // The volume tail is only stamped on unicast packets; discovery broadcasts carry none.
-        var packet = new BroadcastPacket
+        return new BroadcastPacket
         {
             ProtocolVersion = AdvertisedProtocolVersion(_volumeStatusProvider?.EndpointCannotBoost ?? false),
             VolumeTail = isUnicast ? _volumeStatusProvider?.TailFor(pairingToken) : null,
@@ -252,7 +252,6 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
             NcModel = ncStatus.Model,
             NcPreset = ncStatus.Preset
         };
-        return packet;
     }
 
     private List<IPAddress> GetBroadcastAddresses()

@@ -657,7 +657,7 @@ public sealed class DriverService : IDriverService, IDisposable, IAsyncDisposabl
 
         // Only the WritePos field is written. ReadPos belongs to the driver and is never stored
         // from this side.
-        if (!TryWriteRingMemory(&_ringHdr->WritePos, &nextLogicalWrite, (nuint)sizeof(uint)))
+        if (!TryWriteRingMemory(&_ringHdr->WritePos, &nextLogicalWrite, sizeof(uint)))
         {
             _logger.LogError("[RING_WRITE] Ring mapping gone while publishing WritePos - deactivating ring");
             _ringActive = false;
@@ -1007,7 +1007,7 @@ public sealed class DriverService : IDriverService, IDisposable, IAsyncDisposabl
                 _totalWriteAttempts++;
 
                 // Debug logging
-                if ((ulong)written < (ulong)audioData.Length)
+                if (written < (ulong)audioData.Length)
                 {
                     _logger.LogDebug("[DRIVER_SERVICE] Partial write: {Written}/{Total} bytes via shared ring buffer",
                         written, audioData.Length);

@@ -263,8 +263,7 @@ public sealed class DeepFilterNetBlock : IPipelineBlock
             Buffer.BlockCopy(rentedOutput, 0, pcmBytes, 0, pcmBytes.Length);
 
             // AudioFrame is copied and then changed, so the input frame keeps its original PCM.
-            var result = frame with { PcmData = pcmBytes };
-            return result;
+            return frame with { PcmData = pcmBytes };
         }
         finally
         {
