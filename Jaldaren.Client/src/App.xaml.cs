@@ -54,7 +54,7 @@ public partial class App : Application
             {
                 // Starting is cancelled through the shared application token, so a shutdown that
                 // begins during startup stops it.
-                await _host.StartAsync(Program._appCancellation.Token);
+                await _host.StartAsync(Program.AppCancellation.Token);
                 _logger.LogInformation("Host services started");
             }
             catch (Exception ex)

@@ -15,7 +15,7 @@ namespace Jaldaren.Client;
 /// </summary>
 public static class Program
 {
-    internal static readonly CancellationTokenSource _appCancellation = new();
+    internal static readonly CancellationTokenSource AppCancellation = new();
 
     /// <summary>
     /// The UI thread's queue, set once Application.Start runs.
@@ -47,7 +47,7 @@ public static class Program
             host = CreateHostBuilder(args).Build();
 
             // Nothing else starts the driver detection that the network pipeline waits for.
-            _ = host.Services.GetRequiredService<IDriverManager>().InitializeAsync(_appCancellation.Token)
+            _ = host.Services.GetRequiredService<IDriverManager>().InitializeAsync(AppCancellation.Token)
                 .ContinueWith(t => Log.Error(t.Exception, "Driver initialization failed"), TaskContinuationOptions.OnlyOnFaulted);
             host.Services.GetRequiredService<IStartupService>().ApplyDefaultOnce();
 
@@ -65,7 +65,7 @@ public static class Program
         }
         finally
         {
-            _appCancellation.Cancel();
+            AppCancellation.Cancel();
             if (host != null)
             {
                 try

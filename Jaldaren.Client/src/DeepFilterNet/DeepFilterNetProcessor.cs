@@ -121,11 +121,11 @@ namespace Jaldaren.Client.DeepFilterNet
         }
 
         /// <summary>
-        /// Nothing is extracted here. This only resolves and checks the archive path under
-        /// DeepFilterNet/Native in the base directory. It throws FileNotFoundException if the
-        /// archive is missing, and every caller treats that as the model being unavailable.
+        /// Resolves and checks the archive path under DeepFilterNet/Native in the base directory;
+        /// nothing is extracted. It throws FileNotFoundException if the archive is missing, and
+        /// every caller treats that as the model being unavailable.
         /// </summary>
-        private string ExtractModel(DeepFilterNetModelType modelType)
+        private string ResolveModelArchive(DeepFilterNetModelType modelType)
         {
             var baseDir = _modelBaseDirectory;
             var archiveName = modelType == DeepFilterNetModelType.LowLatency
@@ -197,7 +197,7 @@ namespace Jaldaren.Client.DeepFilterNet
                 var loadType = modelType;
                 try
                 {
-                    archivePath = ExtractModel(modelType);
+                    archivePath = ResolveModelArchive(modelType);
                 }
                 catch (Exception ex)
                 {
@@ -208,7 +208,7 @@ namespace Jaldaren.Client.DeepFilterNet
                     _logger.LogWarning("DeepFilterNet {Requested} model failed to load; trying fallback {Fallback}", modelType, fallback);
                     try
                     {
-                        archivePath = ExtractModel(fallback);
+                        archivePath = ResolveModelArchive(fallback);
                         loadType = fallback;
                         _logger.LogWarning("DeepFilterNet running on fallback {Fallback} model ({Requested} unavailable)", fallback, modelType);
                     }
@@ -249,7 +249,7 @@ namespace Jaldaren.Client.DeepFilterNet
         /// atomically under the lock. On failure, optionally falls back to the other model type.
         /// Caller holds <c>_lock</c>.
         /// </summary>
-        private void StartModelLoadLocked(DeepFilterNetModelType modelType, string archivePath, DeepFilterNetModelType fallbackRequestedType)
+        private void StartModelLoadLocked(DeepFilterNetModelType modelType, string archivePath, DeepFilterNetModelType requestedType)
         {
             _loadInProgress = true;
             _loadTargetType = modelType;
@@ -281,7 +281,7 @@ namespace Jaldaren.Client.DeepFilterNet
                     // released here and not leaked.
                     left?.Dispose();
                     right?.Dispose();
-                    OnModelLoadFailed(modelType, fallbackRequestedType, ex);
+                    OnModelLoadFailed(modelType, requestedType, ex);
                 }
             });
             // Run on the thread pool to avoid blocking the main/UI thread while the native code loads the model.
@@ -401,7 +401,7 @@ namespace Jaldaren.Client.DeepFilterNet
                     _logger.LogWarning("DeepFilterNet {Requested} model failed to load; trying fallback {Fallback}", requestedType, fallback);
                     try
                     {
-                        var archivePath = ExtractModel(fallback);
+                        var archivePath = ResolveModelArchive(fallback);
                         _logger.LogWarning("DeepFilterNet running on fallback {Fallback} model ({Requested} unavailable)", fallback, requestedType);
                         StartModelLoadLocked(fallback, archivePath, requestedType);
                         return;
@@ -430,7 +430,7 @@ namespace Jaldaren.Client.DeepFilterNet
 
             try
             {
-                var archivePath = ExtractModel(_requestedModelType);
+                var archivePath = ResolveModelArchive(_requestedModelType);
                 StartModelLoadLocked(_requestedModelType, archivePath, _requestedModelType);
             }
             catch (Exception ex)
@@ -694,7 +694,7 @@ namespace Jaldaren.Client.DeepFilterNet
                 string archivePath;
                 try
                 {
-                    archivePath = ExtractModel(modelType);
+                    archivePath = ResolveModelArchive(modelType);
                 }
                 catch (Exception ex)
                 {

@@ -55,10 +55,10 @@ public sealed class StatusAggregator : BackgroundService, IStatusAggregator
                     state.StatusText, state.DriverStatus);
                 
                 // Publish to all subscribers
-                var subscribers = StatusChanged != null;
+                var hasSubscribers = StatusChanged != null;
                 // The count is only for logging; it is read apart from the Invoke call and may
                 // differ from it.
-                _logger.LogTrace("Publishing to {Count} subscribers", subscribers ? StatusChanged!.GetInvocationList().Length : 0);
+                _logger.LogTrace("Publishing to {Count} subscribers", hasSubscribers ? StatusChanged!.GetInvocationList().Length : 0);
                 
                 // An exception thrown by a subscriber ends the foreach; it is logged below and
                 // publishing stops.

@@ -431,8 +431,8 @@ public partial class SettingsViewModel : ObservableObject, IDisposable {
       // and only the preset selection changes.
       var values = NoiseReductionPresets.ValuesFor((byte)preset);
       if (values.HasValue) {
-        AttenuationLimit = values.Value.Item1;
-        PostFilterBeta = values.Value.Item2;
+        AttenuationLimit = values.Value.AttenuationLimit;
+        PostFilterBeta = values.Value.PostFilterBeta;
       }
     } finally {
       _isApplyingPreset = false;

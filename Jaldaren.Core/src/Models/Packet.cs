@@ -30,7 +30,7 @@ public class BroadcastPacket
     /// <summary>
     /// Heartbeat epoch; written only while connected.
     /// </summary>
-    public ushort EpochInt { get; set; }
+    public ushort Epoch { get; set; }
 
     /// <summary>
     /// Data packets lost since stream start; written only while connected.
@@ -117,7 +117,7 @@ public class BroadcastPacket
         {
             // The epoch and loss count appear only when the flag byte is 1, so a reader must check
             // the flag to locate every later field.
-            Array.Copy(BitConverter.GetBytes(EpochInt), 0, buffer, offset, 2);
+            Array.Copy(BitConverter.GetBytes(Epoch), 0, buffer, offset, 2);
             offset += 2;
             Array.Copy(BitConverter.GetBytes(PacketsLost), 0, buffer, offset, 4);
             offset += 4;

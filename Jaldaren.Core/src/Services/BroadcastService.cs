@@ -102,7 +102,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
     // Sends one connected, unicast packet to a single endpoint through the shared send path.
     // Returns false without sending when the 500 ms rate limit hasn't expired (unless bypassRateLimit is set)
     // or when the send semaphore stays busy for more than 1 s.
-    public Task<bool> BroadcastToAsync(IPEndPoint endpoint, ushort epochInt, int packetsLost, string? pairingToken, bool bypassRateLimit = false)
+    public Task<bool> BroadcastToAsync(IPEndPoint endpoint, ushort epoch, int packetsLost, string? pairingToken, bool bypassRateLimit = false)
     {
         var now = DateTime.UtcNow;
         // Successful unicast sends and periodic broadcasts share _lastBroadcastTime, so either one
@@ -118,7 +118,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
         }
         try
         {
-            var packet = CreateBroadcastPacket(true, epochInt, packetsLost, true, pairingToken);
+            var packet = CreateBroadcastPacket(true, epoch, packetsLost, true, pairingToken);
             packet.DestinationIp = endpoint.Address.ToString();
             var success = SendBroadcastPacket(packet, endpoint);
             // The timestamp moves only on success, so a failed send does not delay the next
@@ -163,7 +163,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
                         // Stamping before the send means a failed broadcast round still waits a
                         // full interval before retrying.
                         _lastBroadcastTime = now;
-                        var packet = CreateBroadcastPacket(isConnected: false, epochInt: 0, packetsLost: 0, isUnicast: false);
+                        var packet = CreateBroadcastPacket(isConnected: false, epoch: 0, packetsLost: 0, isUnicast: false);
                         
                         // Broadcast to all available network addresses
                         var broadcastAddresses = GetBroadcastAddresses();
@@ -232,7 +232,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
         return endpointCannotBoost ? 4 : 3;
     }
 
-    private BroadcastPacket CreateBroadcastPacket(bool isConnected, ushort epochInt, int packetsLost, bool isUnicast, string? pairingToken = null)
+    private BroadcastPacket CreateBroadcastPacket(bool isConnected, ushort epoch, int packetsLost, bool isUnicast, string? pairingToken = null)
     {
         var ncStatus = _ncStatusProvider?.Current ?? default(NcStatus);
         // The volume tail is only stamped on unicast packets; discovery broadcasts carry none.
@@ -244,7 +244,7 @@ public sealed class BroadcastService : IBroadcastService, IAsyncDisposable, IDis
             Username = _username,
             Os = _os,
             IsConnected = isConnected,
-            EpochInt = epochInt,
+            Epoch = epoch,
             PacketsLost = packetsLost,
             PairingToken = pairingToken,
             RequestIdEcho = ncStatus.RequestIdEcho,

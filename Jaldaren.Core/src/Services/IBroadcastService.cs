@@ -11,5 +11,5 @@ public interface IBroadcastService
     Task StopAsync();
     void SetNcStatusProvider(INcStatusProvider provider);
     void SetVolumeStatusProvider(IVolumeStatusProvider provider);
-    Task<bool> BroadcastToAsync(IPEndPoint endpoint, ushort epochInt, int packetsLost, string? pairingToken, bool bypassRateLimit = false);
+    Task<bool> BroadcastToAsync(IPEndPoint endpoint, ushort epoch, int packetsLost, string? pairingToken, bool bypassRateLimit = false);
 }

@@ -264,10 +264,10 @@ namespace Jaldaren.Core.Services
         {
             try
             {
-                var entryAsm = Assembly.GetEntryAssembly()?.GetName().Version;
-                if (entryAsm is not null && entryAsm != new Version(0, 0, 0, 0))
+                var entryVersion = Assembly.GetEntryAssembly()?.GetName().Version;
+                if (entryVersion is not null && entryVersion != new Version(0, 0, 0, 0))
                 {
-                    return entryAsm.ToString();
+                    return entryVersion.ToString();
                 }
 
                 var exePath = Process.GetCurrentProcess().MainModule?.FileName;

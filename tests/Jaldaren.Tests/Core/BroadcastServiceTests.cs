@@ -29,7 +29,7 @@ public sealed class BroadcastServiceTests
         (packet.Username, packet.Os) = (Text(), Text());
         (packet.KernelVersion, packet.ProtocolVersion, packet.MinorVersion) = (r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
         packet.IsConnected = r.ReadByte() == 1;
-        if (packet.IsConnected) (packet.EpochInt, packet.PacketsLost) = (r.ReadUInt16(), r.ReadInt32());
+        if (packet.IsConnected) (packet.Epoch, packet.PacketsLost) = (r.ReadUInt16(), r.ReadInt32());
         packet.PairingToken = Text();
         packet.RequestIdEcho = r.ReadUInt32();
         (packet.NcEnabled, packet.NcModel, packet.NcPreset) = (r.ReadByte() == 1, r.ReadByte(), r.ReadByte());
@@ -55,7 +55,7 @@ public sealed class BroadcastServiceTests
         Assert.Equal((8395031, "127.0.0.1", Environment.UserName, OsVersionHelper.GetFriendlyOsVersion()),
             (packet.Validator, packet.DestinationIp, packet.Username, packet.Os));
         Assert.Equal((1, 4, 0), (packet.KernelVersion, packet.ProtocolVersion, packet.MinorVersion));
-        Assert.Equal((true, (ushort)7, 3, "pair-token"), (packet.IsConnected, packet.EpochInt, packet.PacketsLost, packet.PairingToken));
+        Assert.Equal((true, (ushort)7, 3, "pair-token"), (packet.IsConnected, packet.Epoch, packet.PacketsLost, packet.PairingToken));
         Assert.Equal((42u, true, (byte)1, (byte)3), (packet.RequestIdEcho, packet.NcEnabled, packet.NcModel, packet.NcPreset));
         Assert.Equal((77u, (byte)64), packet.VolumeTail);
     }
@@ -71,8 +71,8 @@ public sealed class BroadcastServiceTests
         Assert.False(await service.BroadcastToAsync(endpoint, 2, 0, "pair-token"));
         Assert.True(await service.BroadcastToAsync(endpoint, 3, 0, null, bypassRateLimit: true));
 
-        Assert.Equal((ushort)1, Decode((await phone.ReceiveAsync()).Buffer).EpochInt);
+        Assert.Equal((ushort)1, Decode((await phone.ReceiveAsync()).Buffer).Epoch);
         var bypassed = Decode((await phone.ReceiveAsync()).Buffer);
-        Assert.Equal(((ushort)3, "", 3, null), (bypassed.EpochInt, bypassed.PairingToken, bypassed.ProtocolVersion, bypassed.VolumeTail));
+        Assert.Equal(((ushort)3, "", 3, null), (bypassed.Epoch, bypassed.PairingToken, bypassed.ProtocolVersion, bypassed.VolumeTail));
     }
 }

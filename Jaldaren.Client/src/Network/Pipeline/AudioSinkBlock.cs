@@ -876,9 +876,9 @@ public sealed class AudioSinkBlock : IPipelineBlock
     private void StartStream(bool isUsb, bool resetDsp)
     {
         // Record the throttling state at stream open, then re-assert realtime scheduling.
-        var exec = PriorityPolicy.ExecutionSpeedThrottled();
+        var throttled = PriorityPolicy.ExecutionSpeedThrottled();
         // Records the state as seen before realtime scheduling is asserted.
-        _streamThrottleState = exec == null ? "unknown" : exec.Value ? "true" : "false";
+        _streamThrottleState = throttled == null ? "unknown" : throttled.Value ? "true" : "false";
         PriorityPolicy.AssertRealtimeScheduling();
         if (PriorityPolicy.ExecutionSpeedThrottled() == true)
         {
@@ -915,9 +915,9 @@ public sealed class AudioSinkBlock : IPipelineBlock
         _lastDiagPollTick = _streamStartTick;
         // Seeds the diagnostics with a sample at slot 0, so later counts are measured from stream
         // start.
-        if (TryReadDriverDiagnostics() is { } capDiag)
+        if (TryReadDriverDiagnostics() is { } startDiag)
         {
-            _driverDiag.Accept(capDiag, 0);
+            _driverDiag.Accept(startDiag, 0);
         }
 
         if (isUsb)
@@ -1529,13 +1529,13 @@ public sealed class AudioSinkBlock : IPipelineBlock
 
         // Feedback always goes to the sender's address on fixed port 37718, not to the packet's
         // source port.
-        var source = new IPEndPoint(IPAddress.Parse(connection.IpAddress), 37718);
+        var feedbackEndpoint = new IPEndPoint(IPAddress.Parse(connection.IpAddress), 37718);
 
         // The count is taken and cleared at once, so two concurrent sends never report the same
         // misses; a failed send puts it back for the next one.
         var pending = Interlocked.Exchange(ref _missedSinceLastFeedback, 0);
         var sent = _broadcastService.BroadcastToAsync(
-            source, (ushort)Volatile.Read(ref _lastMilliMod), (int)pending, connection.PairingToken, bypassRateLimit).GetAwaiter().GetResult();
+            feedbackEndpoint, (ushort)Volatile.Read(ref _lastMilliMod), (int)pending, connection.PairingToken, bypassRateLimit).GetAwaiter().GetResult();
 
         if (!sent)
         {

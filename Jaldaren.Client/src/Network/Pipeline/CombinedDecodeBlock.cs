@@ -175,12 +175,12 @@ public sealed class CombinedDecodeBlock : IPipelineBlock
     private void ProcessRawPacket(RawPacket raw, PcmTap? tap)
     {
         // Decrypt the packet (server encrypted before sending on Windows)
-        var encryptedData = new byte[raw.Data.Length];
+        var decrypted = new byte[raw.Data.Length];
         // Decryption works on a copy so the received buffer is never changed in place.
-        Buffer.BlockCopy(raw.Data, 0, encryptedData, 0, raw.Data.Length);
-        PacketEncryption.XorRecordingPacket(encryptedData, encryptedData.Length);
+        Buffer.BlockCopy(raw.Data, 0, decrypted, 0, raw.Data.Length);
+        PacketEncryption.XorRecordingPacket(decrypted, decrypted.Length);
 
-        var audioPacket = AudioPacket.FromBytes(encryptedData, encryptedData.Length);
+        var audioPacket = AudioPacket.FromBytes(decrypted, decrypted.Length);
 
         int wirePacketNum = audioPacket.Header.PacketNumber;
 
