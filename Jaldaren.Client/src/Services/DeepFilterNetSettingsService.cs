@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Jaldaren.Client.DeepFilterNet;
+using Jaldaren.Client.ViewModels;
 using Jaldaren.Core.Services;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -94,8 +95,10 @@ public class DeepFilterNetSettingsService : IHostedService
             {
                 Enabled = enabled ?? previous.Enabled,
                 ModelType = modelType ?? previous.ModelType,
-                AttenuationLimit = Math.Clamp(attenuationLimit ?? previous.AttenuationLimit, 10f, 25f),
-                PostFilterBeta = Math.Clamp(postFilterBeta ?? previous.PostFilterBeta, 0f, 0.05f)
+                AttenuationLimit = Math.Clamp(attenuationLimit ?? previous.AttenuationLimit,
+                    SettingsViewModel.AttenuationLimitMin, SettingsViewModel.AttenuationLimitMax),
+                PostFilterBeta = Math.Clamp(postFilterBeta ?? previous.PostFilterBeta,
+                    SettingsViewModel.PostFilterBetaMin, SettingsViewModel.PostFilterBetaMax)
             };
             // Records compare by value, so a patch that changes nothing, including one clamped
             // back to the same value, skips the disk write and change events.
